@@ -249,14 +249,15 @@ namespace DSIIO
                 }
             theImager.ColorBalNextImage = true; // color balance the next frame
             theImager.Gamma = gamma[dsiIndex];
-            // With autoContrast at 0 the stored stretch limits are applied to the frame; any other
-            // value leaves the image's own stretch unchanged.
-            if (autoContrast[dsiIndex] == 0)
+            // With autoContrast at 0 the stored stretch limits are applied to the frame; 1..10 first
+            // sets them from the frame's histogram.
+            if (autoContrast[dsiIndex] != 0)
                 {
-                // Use supplied stretch
-                currentImage[dsiIndex].HiStretch = highStretch[dsiIndex];
-                currentImage[dsiIndex].LoStretch = lowStretch[dsiIndex];
+                AutoStretch(currentImage[dsiIndex], dsiIndex);
                 }
+            // Use supplied stretch
+            currentImage[dsiIndex].HiStretch = highStretch[dsiIndex];
+            currentImage[dsiIndex].LoStretch = lowStretch[dsiIndex];
             System.Drawing.Bitmap tmpFrame = currentImage[dsiIndex].TheBitmap;
             // Determine the width of the image (with padding)
             imgWidth = currentImage[dsiIndex].Width;
