@@ -39,6 +39,7 @@ namespace DSIIO
 
         // buffer for extracting image from bitmap
         IntPtr iBuf = IntPtr.Zero;
+        int iBufSize = 0;
 
         public DsiIO()
             {
@@ -65,8 +66,6 @@ namespace DSIIO
                 {
                 allImagers[i] = new Meade.Imager.DSI();
                 allImagers[i].InitImager(tmpDevList[i]);
-                // Only DSI imagers subscribe to OnNewImage here; TakeImage waits on imageReady,
-                // which is set only from that handler.
                 allImagers[i].OnNewImage += new Meade.Imager.AImager.ImageHandler(DsiIO_OnNewImage);
                 autoContrast[i] = 1; // Auto stretch on
                 lowStretch[i] = 0;
@@ -78,6 +77,7 @@ namespace DSIIO
                 {
                 allImagers[i] = new Meade.Imager.CMos();
                 allImagers[i].InitImager(tmpDevList2[i-tmpDevList.Length]);
+                allImagers[i].OnNewImage += new Meade.Imager.AImager.ImageHandler(DsiIO_OnNewImage);
                 autoContrast[i] = 1; // Auto stretch on
                 lowStretch[i] = 0;
                 // CMOS stretch tops out at 255 while DSI uses 65535, matching the different
@@ -89,9 +89,7 @@ namespace DSIIO
 
         public Boolean ImagerName(out string ilist, int num)
             {
-            // Only the upper bound is checked, so a negative index reaches the array access and
-            // throws IndexOutOfRangeException.
-            if (num < imagerCount)
+            if (num >= 0 && num < imagerCount)
                 {
                 ilist = allImagers[num].Name;
                 return true;
@@ -105,7 +103,7 @@ namespace DSIIO
 
         public Boolean ImagerIsColor(out string ilist, int num)
             {
-            if (num < imagerCount)
+            if (num >= 0 && num < imagerCount)
                 {
                 if (allImagers[num].IsColor)
                     {
@@ -126,7 +124,7 @@ namespace DSIIO
 
         public Boolean ImagerCCDNumber(out string ilist, int num)
             {
-            if (num < imagerCount)
+            if (num >= 0 && num < imagerCount)
                 {
                 ilist = allImagers[num].CCDNumber;
                 return true;
@@ -207,7 +205,7 @@ namespace DSIIO
 
         public bool Abort(int dsiIndex)
             {
-            if (dsiIndex < imagerCount)
+            if (dsiIndex >= 0 && dsiIndex < imagerCount)
                 {
                 allImagers[dsiIndex].AbortImaging();
                 return true;
@@ -271,9 +269,11 @@ namespace DSIIO
             IntPtr ptr = bitmapData.Scan0;
             int* source = (int*)(ptr.ToPointer());
             // Allocate memory and copy source to threshold buffer
-            if (iBuf == IntPtr.Zero)
+            if (iBufSize < imgWidth * imgHeight * 3)
                 {
-                iBuf = Marshal.AllocHGlobal(imgWidth * imgHeight * 3);
+                Marshal.FreeHGlobal(iBuf);
+                iBufSize = imgWidth * imgHeight * 3;
+                iBuf = Marshal.AllocHGlobal(iBufSize);
                 }
             int* dest = (int*)(iBuf.ToPointer());
             // Copy source into dest.  Reduce from Bytes to Integers using single loop (mult by 4).
@@ -365,7 +365,7 @@ namespace DSIIO
 
         public bool SetHighStretch(int dsiIndex, Int32 val)
             {
-                if (dsiIndex < imagerCount) {
+                if (dsiIndex >= 0 && dsiIndex < imagerCount) {
                     highStretch[dsiIndex] = val;
                     return true;
                 }
@@ -374,7 +374,7 @@ namespace DSIIO
 
         public bool SetLowStretch(int dsiIndex, Int32 val)
             {
-                if (dsiIndex < imagerCount)
+                if (dsiIndex >= 0 && dsiIndex < imagerCount)
                 {
                     lowStretch[dsiIndex] = val;
                     return true;
@@ -384,7 +384,7 @@ namespace DSIIO
 
         public Boolean SetGamma(int dsiIndex, double val)
             {
-                if (dsiIndex < imagerCount)
+                if (dsiIndex >= 0 && dsiIndex < imagerCount)
                 {
                     gamma[dsiIndex] = val;
                     return true;
@@ -394,7 +394,7 @@ namespace DSIIO
 
         public Boolean SetAutoContrast(int dsiIndex, Int32 val)
             {
-                if (dsiIndex < imagerCount)
+                if (dsiIndex >= 0 && dsiIndex < imagerCount)
                 {
                     autoContrast[dsiIndex] = val;
                     return true;
@@ -408,9 +408,8 @@ namespace DSIIO
             Int32 tmpIndex = 0;
             for (Int32 i = 0; i < allImagers.Length; i++)
                 {
-                // Cameras are matched by Name, so two cameras reporting the same name both resolve
-                // to the first index; when nothing matches, index 0 receives the frame.
-                if (allImagers[i].Name == ((Meade.Imager.AImager)Imager).Name)
+                // When nothing matches, index 0 receives the frame.
+                if (allImagers[i] == Imager)
                     {
                     tmpIndex = i;
                     break;
