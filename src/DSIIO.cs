@@ -50,6 +50,7 @@ namespace DSIIO
             string[] tmpDevList2 = tmp2.ImagerList();
             // The two temporary imagers are used only to enumerate device names; the ImagerList
             // order defines the index each device gets below.
+            tmp1.Dispose();
             tmp2.Dispose();
 
             // Calculate count of all imagers and make room for each
@@ -416,8 +417,8 @@ namespace DSIIO
                     }
                 }
             // Make the image available
-            imageReady[tmpIndex] = true;
             currentImage[tmpIndex] = imageRef.theImage;
+            imageReady[tmpIndex] = true;
             }
 
         protected void AutoStretch(Meade.Imaging.MeadeImage image, Int32 dsiIndex)
