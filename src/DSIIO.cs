@@ -429,32 +429,32 @@ namespace DSIIO
             Meade.Imaging.Histogram h1 = new Meade.Imaging.Histogram();
             h1.InitProcess();
             h1.ProcessImage(ref image, null);
-            Int32 totalPixcels = (image.Width * image.Height);
+            Int32 totalPixels = (image.Width * image.Height);
             // Assign left (low) limit based on user selection
             switch (autoContrast[dsiIndex])
                 {
                 case 10:
-                    ll = totalPixcels / 20;
-                    hl = totalPixcels / 20;
+                    ll = totalPixels / 20;
+                    hl = totalPixels / 20;
                     break;
                 case 9:
-                    ll = totalPixcels / 20;
-                    hl = totalPixcels / 30;
+                    ll = totalPixels / 20;
+                    hl = totalPixels / 30;
                     break;
                 case 8:
-                    ll = totalPixcels / 20;
-                    hl = totalPixcels / 40;
+                    ll = totalPixels / 20;
+                    hl = totalPixels / 40;
                     break;
                 case 7:
-                    ll = totalPixcels / 20;
-                    hl = totalPixcels / 60;
+                    ll = totalPixels / 20;
+                    hl = totalPixels / 60;
                     break;
                 case 6:
-                    ll = totalPixcels / 20;
-                    hl = totalPixcels / 80;
+                    ll = totalPixels / 20;
+                    hl = totalPixels / 80;
                     break;
                 case 5:
-                    ll = totalPixcels / 20;
+                    ll = totalPixels / 20;
                     hl = 1600;
                     break;
                 case 4:
