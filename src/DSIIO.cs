@@ -319,7 +319,7 @@ namespace DSIIO
                 }
                 // Fast readout is used only when the bus runs at high speed and the caller asks
                 // for fastMode.
-                if (dsiTmp.BusSpeed == Dsi.DsiBusSpeeds.High && fastMode != false)
+                if (dsiTmp.BusSpeed == Dsi.DsiBusSpeeds.High && fastMode)
                 {
                     dsiTmp.ReadoutSpeed = Dsi.DsiReadoutSpeed.Fast;
                 }
