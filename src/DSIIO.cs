@@ -426,9 +426,9 @@ namespace DSIIO
             Int32 ll = 0;
             Int32 hl = 0;
             // Generate histogram
-            Meade.Imaging.Histogram h1 = new Meade.Imaging.Histogram();
-            h1.InitProcess();
-            h1.ProcessImage(ref image, null);
+            Meade.Imaging.Histogram histogram = new Meade.Imaging.Histogram();
+            histogram.InitProcess();
+            histogram.ProcessImage(ref image, null);
             Int32 totalPixels = (image.Width * image.Height);
             // Assign left (low) limit based on user selection
             switch (autoContrast[dsiIndex])
@@ -477,9 +477,9 @@ namespace DSIIO
             Int32 cp = 0;
 
             // Process top level
-            for (int i = 1; i < h1.MonoTable.Length; i++)
+            for (int i = 1; i < histogram.MonoTable.Length; i++)
                 {
-                cp = cp + h1.MonoTable[i];
+                cp = cp + histogram.MonoTable[i];
                 if (cp > ll)
                     {
                     lowStretch[dsiIndex] = i;
@@ -488,9 +488,9 @@ namespace DSIIO
                 }
             cp = 0;
             // Process bottom level
-            for (int i=h1.MonoTable.Length - 1; i > 0; i--)
+            for (int i=histogram.MonoTable.Length - 1; i > 0; i--)
                 {
-                cp = cp + h1.MonoTable[i];
+                cp = cp + histogram.MonoTable[i];
                 if (cp > hl)
                     {
                     highStretch[dsiIndex] = i;
