@@ -476,7 +476,7 @@ namespace DSIIO
                 }
             Int32 cp = 0;
 
-            // Process top level
+            // Process low level
             for (int i = 1; i < histogram.MonoTable.Length; i++)
                 {
                 cp = cp + histogram.MonoTable[i];
@@ -487,7 +487,7 @@ namespace DSIIO
                     }
                 }
             cp = 0;
-            // Process bottom level
+            // Process high level
             for (int i=histogram.MonoTable.Length - 1; i > 0; i--)
                 {
                 cp = cp + histogram.MonoTable[i];
